@@ -1,0 +1,9 @@
+namespace JetBrains.dotTrace.SnapshotStatistics.Components.Arguments
+{
+  public interface IOptionParser
+  {
+    bool DisplayHelpAndExit { get; }
+    IConsoleApplicationArgs ConsoleArgs { get; }
+    string GetErrorText();
+  }
+}
