@@ -34,13 +34,13 @@ namespace JetBrains.Unix.Utils {
         string userSpecificTempPath = Path.Combine(systemTempPath, userSpecificTempDirName);
         
         int status = Syscall.stat(userSpecificTempPath, out var statbuf);
-        var stat_err_num = status != 0 ? Stdlib.GetLastError() : Errno.EOK;
+        var stat_err_num = status != 0 ? Stdlib.GetLastError() : (Errno)0;
         
         bool directoryDoesNotExist = status != 0 && stat_err_num == Errno.ENOENT;
         if (directoryDoesNotExist)
         {
           int mkdirStatus = Syscall.mkdir(userSpecificTempPath, FilePermissions.S_IRUSR | FilePermissions.S_IWUSR | FilePermissions.S_IXUSR); // 0700 / drwx------   Read, Write, eXecutable for owner only
-          var mkdir_err_num = mkdirStatus != 0 ? Stdlib.GetLastError() : Errno.EOK;
+          var mkdir_err_num = mkdirStatus != 0 ? Stdlib.GetLastError() : (Errno)0;
           
           bool mkdirCreatedDirectory = mkdirStatus == 0;
           if (mkdirCreatedDirectory)
@@ -96,7 +96,7 @@ namespace JetBrains.Unix.Utils {
 
     private static string GetErrnoString(Errno errno)
     {
-      if (errno == Errno.EOK) return "OK";
+      if (errno == (Errno)0) return "OK";
       
       string errnoName;
       try

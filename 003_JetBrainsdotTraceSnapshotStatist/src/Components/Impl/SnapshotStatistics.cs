@@ -86,7 +86,7 @@ namespace JetBrains.dotTrace.SnapshotStatistics.Components.Impl
                          starts.Add(startNode);
                        });
       var totalSum = 0u;
-      var methods = new Dictionary<FunctionId, string>();
+      var methods = host.GetFunctionIDs().ToDictionary(id => id, id => (string) null);
       foreach (SectionGroup group in groups )
       {
         uint totalInstances, userInstances;
@@ -631,7 +631,7 @@ namespace JetBrains.dotTrace.SnapshotStatistics.Components.Impl
         var header = group.HeaderDataSection[entry.Key, entry.Value.HeaderOffset, entry.Value.Flags];
         myFuncInstances.TryGetValue(entry.Key, out uint instances);
         instances+=header.NodesCount;
-        myFuncInstances[entry.Key] = ++instances;
+        myFuncInstances[entry.Key] = instances;
         totalFuncInstances += header.NodesCount;
         if (!mySysModules.IsSystemFunction(header.MethodId))
         {
@@ -661,7 +661,7 @@ namespace JetBrains.dotTrace.SnapshotStatistics.Components.Impl
           mySysModulesDistrib.TryGetValue(system, out uint value);
           mySysModulesDistrib[system] = value + 1;
         }
-        myFuncRecursion[entry.Key] = false;
+        myFuncRecursion.TryAdd(entry.Key, false);
       }
     }
 
@@ -1168,7 +1168,7 @@ namespace JetBrains.dotTrace.SnapshotStatistics.Components.Impl
       var result = 0ul;
       foreach (var child in host.GetChildren( root ))
       {
-        result += child.OwnTime;
+        result += child.TotalTime;
       }
       return result;
     }

@@ -1,0 +1,6 @@
+namespace JetBrains.dotTrace.SnapshotStatistics.Descriptors
+{
+  public interface ISnapshotStatisticsEnvZone
+  {
+  }
+}
