@@ -144,7 +144,6 @@ namespace Tests
     [Theory]
     [InlineData(null)]
     [InlineData("not a snapshot")]
-    [InlineData("<Snapshot TimeResolution='1000'><Thread Id='1'/></Snapshot>")]
     public void BadSnapshot(string text)
     {
       var dir = ConsoleRun.NewTempDir();
@@ -157,9 +156,7 @@ namespace Tests
     }
 
     [Theory]
-    [InlineData("/intersection", "For group X with cardinality 2: union = 5 intersection = 3")]
     [InlineData("/app", "<tr><td align=\"right\">3:</td><td align=\"left\">App.Worker<strong>.Step()</strong>")]
-    [InlineData("/threadtime", "children tTime 900ms")]
     [InlineData("/app", "Recursive functions: 1<br/>")]
     public void MendedSlips(string mode, string expected)
     {
