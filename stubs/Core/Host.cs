@@ -109,16 +109,9 @@ namespace JetBrains.Application.Environment.HostParameters
 {
   public class HostInfo
   {
-    private HostInfo(string name)
-    {
-      Name = name;
-    }
-
-    public string Name { get; private set; }
-
     public static HostInfo CreateForCurrentWave(string name)
     {
-      return new HostInfo(name);
+      return new HostInfo();
     }
   }
 }
@@ -180,7 +173,6 @@ namespace JetBrains.Application.Environment
   {
     internal string[] Args = new string[0];
     internal Lazy<ProductBinariesDirArtifact> Binaries;
-    internal HostInfo HostInfo;
     internal Type Zone;
     internal Func<string> Greeting;
     internal readonly List<object> CustomItems = new List<object>();
@@ -207,7 +199,6 @@ namespace JetBrains.Application.Environment
 
     public static JetHost Hosted(this JetHost host, HostInfo hostInfo, LogSubconfiguration logSubconfiguration = null)
     {
-      host.HostInfo = hostInfo;
       return host;
     }
 
