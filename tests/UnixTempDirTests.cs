@@ -44,5 +44,16 @@ namespace Tests
       Assert.Equal(first.Substring(0, first.Length - 1) + "2", dir);
       Assert.True(Directory.Exists(dir));
     }
+
+    [Fact]
+    public void PassesOverSymbolicLinkToOwnerOnlyFolder()
+    {
+      var tempDir = ConsoleRun.NewTempDir();
+      var first = CalculateIn(tempDir);
+      Directory.Delete(first);
+      var target = Directory.CreateDirectory(Path.Combine(tempDir, "target"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+      File.CreateSymbolicLink(first, target.FullName);
+      Assert.Equal(first.Substring(0, first.Length - 1) + "2", CalculateIn(tempDir));
+    }
   }
 }

@@ -33,7 +33,7 @@ namespace JetBrains.Unix.Utils {
         
         string userSpecificTempPath = Path.Combine(systemTempPath, userSpecificTempDirName);
         
-        int status = Syscall.stat(userSpecificTempPath, out var statbuf);
+        int status = Syscall.lstat(userSpecificTempPath, out var statbuf);
         var stat_err_num = status != 0 ? Stdlib.GetLastError() : (Errno)0;
         
         bool directoryDoesNotExist = status != 0 && stat_err_num == Errno.ENOENT;
