@@ -6,6 +6,7 @@ namespace JetBrains.dotTrace.SnapshotStatistics.Components.Impl
   using System.Collections.Generic;
   using System.IO;
   using System.Linq;
+  using System.Net;
   using JetBrains.Annotations;
   using JetBrains.Application;
   using JetBrains.Application.Components;
@@ -166,7 +167,7 @@ namespace JetBrains.dotTrace.SnapshotStatistics.Components.Impl
       ProcessSnapshot(sshotFileName, 
                       sshot =>
                       {
-                        var writer = new StreamWriterWithBreak(outputPath);
+                        using var writer = new StreamWriterWithBreak(outputPath);
                         Html.WriteHeader(writer);
                         CollectStatistics(sshot, writer, snapshot, appData, tree, countersInBits);
                         Html.WriteFooter(writer);
@@ -847,9 +848,9 @@ namespace JetBrains.dotTrace.SnapshotStatistics.Components.Impl
       for (var i = 0; i < instancesSeq.Length; i++)
       {
         nodesCount += countByDepth[instancesSeq[i]];
-        if (i % 10 == 0)
+        if (i % 10 == 9 || i == instancesSeq.Length - 1)
         {
-          writer.Write("{0}:{1}%   ", i, nodesCount * 100 / totalInstances);
+          writer.Write("{0}:{1}%   ", i - i % 10, nodesCount * 100 / totalInstances);
           nodesCount = 0;
         }
       }
@@ -1073,7 +1074,7 @@ namespace JetBrains.dotTrace.SnapshotStatistics.Components.Impl
     /// <returns></returns>
     private static string Signature( FunctionSignature sig )
     {
-      var name = sig.ToString(FunctionSignature.Options.ShowParameters | FunctionSignature.Options.UseCSharpStyle);
+      var name = WebUtility.HtmlEncode(sig.ToString(FunctionSignature.Options.ShowParameters | FunctionSignature.Options.UseCSharpStyle));
       var index = name.LastIndexOf('.');
       if ( index != -1 )
       {
