@@ -16,14 +16,22 @@ namespace JetBrains.dotTrace.SnapshotStatistics.Descriptors
     public static int Main(string[] args)
     {
       ConsoleHelpers.ExitCodeMixIn exitCodeMixIn = new ConsoleHelpers.ExitCodeMixIn();
-      ProductCanBeStartedVerdict verdict = JetHostItems.CreateAndRun(JetHostItems.CustomAdd(WindowsApplicationHost.CustomConsoleGreeting(WindowsApplicationHost.InEnvironmentZone<ISnapshotStatisticsEnvZone>(WindowsApplicationHost.Hosted(WindowsApplicationHost.OnPackagesInFlatFolder(WindowsApplicationHost.OnConsoleEngine(JetHost.New, args), Lazy.Of((Func<ProductBinariesDirArtifact>) (() => new ProductBinariesDirArtifact(FileSystemPathEx.GetPath(Assembly.GetExecutingAssembly()).Directory))), null, null), HostInfo.CreateForCurrentWave("SnapshotStatistics"))), () =>
-      {
-        Assembly assembly = Assembly.GetEntryAssembly() ?? typeof (Program).Assembly;
-        return string.Format("Snapshot Statistics {0} build {1} Copyright (C) 2011-2015 Sample Vendor Ltd.", assembly.GetAssemblyCustomBuildProperty_WaveMarketingName(), assembly.GetAssemblyCustomBuildProperty_SemanticVersion());
-      }), exitCodeMixIn));
+      ProductCanBeStartedVerdict verdict
+        = JetHost.New
+                 .OnConsoleEngine(args)
+                 .OnPackagesInFlatFolder(Lazy.Of(() => new ProductBinariesDirArtifact(Assembly.GetExecutingAssembly().GetPath().Directory)))
+                 .Hosted(HostInfo.CreateForCurrentWave("SnapshotStatistics"))
+                 .InEnvironmentZone<ISnapshotStatisticsEnvZone>()
+                 .CustomConsoleGreeting(() =>
+                   {
+                     Assembly assembly = Assembly.GetEntryAssembly() ?? typeof (Program).Assembly;
+                     return string.Format("Snapshot Statistics {0} build {1} Copyright (C) 2011-2015 Sample Vendor Ltd.", assembly.GetAssemblyCustomBuildProperty_WaveMarketingName(), assembly.GetAssemblyCustomBuildProperty_SemanticVersion());
+                   })
+                 .CustomAdd(exitCodeMixIn)
+                 .CreateAndRun();
       if (exitCodeMixIn.ExitCode != 0)
         return exitCodeMixIn.ExitCode;
-      if (!ProductCanBeStartedVerdictEx.IsWithErrors(verdict))
+      if (!verdict.IsWithErrors())
         return 0;
       return 1;
     }
