@@ -225,8 +225,8 @@ namespace JetBrains.dotTrace.SnapshotStatistics.Components.Impl
         Html.WriteTitle(writer, "APPLICATION STRUCTURE ANALYSIS");
         AnalyzeModules(host, writer);
         AnalyzeThreads(host, writer);
-        var tree0 = BuildNamespaceTree(host);
-        AnalyzeMethods(host, writer, tree0, out totalInstances, out totalUserInstances);
+        var namespaceTree = BuildNamespaceTree(host);
+        AnalyzeMethods(host, writer, namespaceTree, out totalInstances, out totalUserInstances);
         AnalyzeCallsAndInstancesRatio(host, totalInstances, writer);
       }
       if ( tree )
@@ -234,8 +234,8 @@ namespace JetBrains.dotTrace.SnapshotStatistics.Components.Impl
         if ( !appData )
         {
           var sysModulesConvert = new Dictionary<FunctionId, string>();
-          var t = BuildNamespaceTree(host);
-          t.Root.Dfs(root => root.Children, node =>
+          var namespaceTree = BuildNamespaceTree(host);
+          namespaceTree.Root.Dfs(root => root.Children, node =>
                                               {
                                                 if (node.IsLeaf)
                                                 {
