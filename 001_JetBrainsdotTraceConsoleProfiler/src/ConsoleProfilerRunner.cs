@@ -50,8 +50,8 @@ namespace JetBrains.dotTrace.ConsoleProfiler
             // When Finished changes, dispatcher shutdown is queued so the message loop run by
             // WaitForFinished can exit.
             hostSubscription.Finished.Change.Advise_RaisingFront(myLifetime, myThreading.Dispatcher.BeginInvokeShutdown);
-            hostSubscription.SnapshotDone.Advise(myLifetime, obj => OnSnapshotDone(myThreading.Dispatcher, callback, obj));
-            hostSubscription.LogDone.Advise(myLifetime, obj => OnLogDone(myThreading.Dispatcher, callback, obj));
+            hostSubscription.SnapshotDone.Advise(myLifetime, args => OnSnapshotDone(myThreading.Dispatcher, callback, args));
+            hostSubscription.LogDone.Advise(myLifetime, args => OnLogDone(myThreading.Dispatcher, callback, args));
             showUi(myLifetime, hostSubscription);
           });
       // Returns only after the Finished property becomes true, so the process stays alive until

@@ -15,7 +15,7 @@ namespace JetBrains.dotTrace.ConsoleProfiler.Descriptors
   /// </summary>
   internal class DoneStrategy : IDoneStrategy
   {
-    private const string DirectoryChar = "\\/:";
+    private const string DirectoryChars = "\\/:";
     private readonly FileSystemPath saveSnapshotDirPath;
     /// <summary>
     /// An empty name means a temporary file name is generated in the folder.
@@ -73,9 +73,9 @@ namespace JetBrains.dotTrace.ConsoleProfiler.Descriptors
     }
 
     private void ExtractFileName([CanBeNull] string sourcePath, [CanBeNull] out FileSystemPath directoryPath,
-      [CanBeNull] out string fileNamePath)
+      [CanBeNull] out string fileName)
     {
-      fileNamePath = string.Empty;
+      fileName = string.Empty;
       directoryPath = null;
 
       if (string.IsNullOrEmpty(sourcePath))
@@ -91,15 +91,15 @@ namespace JetBrains.dotTrace.ConsoleProfiler.Descriptors
 
       // A path ending in a separator, ".", or ".." names a folder, so the file name stays empty.
       if (
-        TestLastNameInPath(sourcePath, DirectoryChar, string.Empty) ||
-        TestLastNameInPath(sourcePath, DirectoryChar, "."))
+        TestLastNameInPath(sourcePath, DirectoryChars, string.Empty) ||
+        TestLastNameInPath(sourcePath, DirectoryChars, "."))
         return;
 
       if (
-        TestLastNameInPath(sourcePath, DirectoryChar, ".."))
+        TestLastNameInPath(sourcePath, DirectoryChars, ".."))
         return;
 
-      fileNamePath = directoryPath.Name;
+      fileName = directoryPath.Name;
       directoryPath = directoryPath.Directory;
     }
 

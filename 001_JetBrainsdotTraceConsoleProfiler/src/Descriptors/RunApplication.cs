@@ -30,9 +30,9 @@ namespace JetBrains.dotTrace.ConsoleProfiler.Descriptors
       // Answers message boxes without a user for this lifetime. OK and OK-Cancel prompts are
       // accepted. For retry, abort and yes/no prompts it returns null, which leaves the choice to
       // the next handler or the default.
-      MessageBox.MessageBoxHandlers.Add(lifetime, (ptr, s, arg3, arg4) =>
+      MessageBox.MessageBoxHandlers.Add(lifetime, (owner, text, caption, flags) =>
         {
-          switch(arg4 & MessageBoxFlags.MB_TYPEMASK)
+          switch(flags & MessageBoxFlags.MB_TYPEMASK)
           {
             case MessageBoxFlags.MB_OKCANCEL:
               return DialogBoxCommandId.IDOK;
@@ -65,12 +65,12 @@ namespace JetBrains.dotTrace.ConsoleProfiler.Descriptors
         {
           try
           {
-            var xmlSnapshotContent = LoadProfilerConfiguration(consoleProfilerCommandLineOptions.ConfigurationFileName);
+            var xmlConfigurationContent = LoadProfilerConfiguration(consoleProfilerCommandLineOptions.ConfigurationFileName);
             var xmlDocument = new XmlDocument();
 
             // The file is read as bytes so the XML parser detects the encoding from its
             // declaration.
-            using(var memoryStream = new MemoryStream(xmlSnapshotContent))
+            using(var memoryStream = new MemoryStream(xmlConfigurationContent))
               xmlDocument.Load(memoryStream);
 
             var doneStrategy =
@@ -92,8 +92,7 @@ namespace JetBrains.dotTrace.ConsoleProfiler.Descriptors
       if (string.IsNullOrEmpty(configFilename))
         throw new ArgumentNullException("configFilename");
 
-      var xmlSnapshotContent = File.ReadAllBytes(configFilename);
-      return xmlSnapshotContent;
+      return File.ReadAllBytes(configFilename);
     }
   }
 }
