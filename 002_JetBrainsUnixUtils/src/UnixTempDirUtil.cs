@@ -63,7 +63,7 @@ namespace JetBrains.Unix.Utils {
           bool hasProperAccessMode = ((statbuf.st_mode & (FilePermissions.S_IRWXU | FilePermissions.S_IRWXG | FilePermissions.S_IRWXO)) == (FilePermissions.S_IRUSR | FilePermissions.S_IWUSR | FilePermissions.S_IXUSR)); // 0700 / drwx------   Read, Write, eXecutable for owner only
           if (!hasProperAccessMode)
           {
-            Console.Out.WriteLine($"CalculateTempDir: [WARN] stat '{userSpecificTempPath}' returned access mode 0{Convert.ToString(((int)statbuf.st_mode) & 511, 8)}, required 0700 to reuse temp directory");
+            Console.Out.WriteLine($"CalculateTempDir: [WARN] stat '{userSpecificTempPath}' returned access mode 0{Convert.ToString((int)(statbuf.st_mode & FilePermissions.ACCESSPERMS), 8)}, required 0700 to reuse temp directory");
             continue;
           }
 
